@@ -15,7 +15,7 @@ namespace Photon.Pun
 
     public class Player
     {
-        public int ActorNumber { get; set; } = 1;
+        public int ActorNumber { get; } = 1;
     }
 
     public static class PhotonNetwork
