@@ -208,8 +208,8 @@ namespace Empress.MicroCarts
             BoxCollider zone = inCart.GetComponent<BoxCollider>();
             if (!zone) return result;
 
-            Vector3 center = zone.bounds.center;
-            Vector3 extents = zone.bounds.extents;
+            Vector3 center = zone.transform.TransformPoint(zone.center);
+            Vector3 extents = Vector3.Scale(zone.size, zone.transform.lossyScale) * 0.5f;
             Quaternion rot = zone.transform.rotation;
             // Triggers are included because the in-cart zone itself is a trigger, and every layer
             // is queried.
@@ -240,6 +240,10 @@ namespace Empress.MicroCarts
                 cartEnabled = cart != null && cart.enabled;
                 if (cart) cart.enabled = false;
 
+                // The contents are found before the cart shrinks, while its in-cart zone still has
+                // its full size.
+                List<PhysGrabObject> itemsInCart = FindItemsInCart();
+
                 // The scale is clamped to between 0.02 and 1, so with the default 0.15 a cart of
                 // scale 1 becomes 0.15 and never grows.
                 transform.localScale = originalScale * Mathf.Clamp(VelreRen.MicroScale.Value, 0.02f, 1f);
@@ -263,7 +267,6 @@ namespace Empress.MicroCarts
                     pgo.OverrideAngularDrag(VelreRen.MicroAngularDrag.Value, Mathf.Max(0.5f, VelreRen.MicroMassDuration.Value));
 
                 scaledItems.Clear();
-                List<PhysGrabObject> itemsInCart = FindItemsInCart();
                 for (int i = 0; i < itemsInCart.Count; i++)
                 {
                     PhysGrabObject item = itemsInCart[i];

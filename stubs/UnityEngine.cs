@@ -147,7 +147,8 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Quaternion rotation => Quaternion.identity;
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
-        public Vector3 position => parent == null ? localPosition : parent.position + Vector3.Scale(parent.lossyScale, localPosition);
+        public Vector3 position => parent == null ? localPosition : parent.TransformPoint(localPosition);
+        public Vector3 TransformPoint(Vector3 point) => position + Vector3.Scale(lossyScale, point);
 
         public Transform parent
         {
@@ -190,7 +191,7 @@ namespace UnityEngine
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
-        internal override Bounds WorldBounds() => new Bounds(transform.position + Vector3.Scale(transform.lossyScale, center), Vector3.Scale(transform.lossyScale, size));
+        internal override Bounds WorldBounds() => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size));
     }
 
     public static class Physics
