@@ -230,7 +230,7 @@ namespace Empress.MicroCarts
 
         private void ApplyToggle(bool micro)
         {
-            if (!pgo || !rb) return;
+            if (!pgo || !rb || (micro && IsMicro)) return;
 
             if (micro)
             {
