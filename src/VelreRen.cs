@@ -217,8 +217,7 @@ namespace Empress.MicroCarts
 
             for (int i = 0; i < hits.Length; i++)
             {
-                Collider col = hits[i];
-                PhysGrabObject obj = col.GetComponentInParent<PhysGrabObject>();
+                PhysGrabObject obj = hits[i].GetComponentInParent<PhysGrabObject>();
                 if (!obj) continue;
                 if (obj == pgo) continue;
                 // One item can have several colliders, so it is added only once; the cart's own
