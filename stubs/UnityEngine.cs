@@ -36,7 +36,7 @@ namespace UnityEngine
         public static Quaternion identity => default;
     }
 
-    public struct Bounds
+    internal struct Bounds
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
@@ -182,7 +182,7 @@ namespace UnityEngine
         internal static readonly List<Collider> all = new List<Collider>();
         public bool isTrigger;
         // The world box that physics sees, as of the last Physics.SyncTransforms.
-        public Bounds bounds { get; internal set; }
+        internal Bounds bounds;
         protected Collider() { all.Add(this); }
         internal abstract Bounds WorldBounds();
     }
